@@ -468,7 +468,7 @@ namespace UCRecorder
                     if (ch != null)
                     {
                         Trace.WriteLine(String.Format("Injecting extns {0} into call on {1}.{2}", extnlist, ch.Group, ch.Index), "driver");
-                        hyperEnqueue(String.Format("HyperEngine.InjectData={0};{1};2;{3}", ch.Group, ch.Index, extnlist));
+                        hyperEnqueue(String.Format("HyperEngine.InjectData={0};{1};2;{2}", ch.Group, ch.Index, extnlist));
                     }
                     else
                     {
