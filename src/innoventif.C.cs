@@ -461,12 +461,13 @@ namespace UCRecorder
                     {
                         Microsoft.Win32.RegistryKey ikeyBox = ikey.OpenSubKey(k, false);
                         // Only sub-keys with a QName are boxes. The first two characters of the
-                        // key name give the channel count, and an unrecognised prefix leaves it at
-                        // 0, which later gives 2 lines per card.
+                        // key name, in any case (Mono's registry gives key names in lower case),
+                        // give the channel count, and an unrecognised prefix leaves it at 0, which
+                        // later gives 2 lines per card.
                         if (ikeyBox.GetValue("QName", "").ToString() != "")
                         {
                             int chan = 0;
-                            switch (k.Substring(0, 2))
+                            switch (k.Substring(0, 2).ToUpper())
                             {
                                 case "4S": chan = 8; break;
                                 case "S0": chan = 2; break;

@@ -151,6 +151,36 @@ namespace UCRecorder.Tests
             return String.Format("1.2;2026-12-13;10:00:00.000;call1.wav;1500;{0};SIG;0;1;0;123456;789;;;;", type);
         }
 
+        /// <summary>
+        /// Starts the innoventif driver on a new RecPath with box 1 of two channels, and reads the
+        /// two channels' DEVICE updates.
+        /// </summary>
+        private List<Dictionary<string, string>> StartInnoventif()
+        {
+            recPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(recPath);
+            StartService("INNOVENTIF", 100, String.Format("<DriverSettings ConfigureFromRegistry=\"\" RecPath=\"{0}\"><boxes><box box=\"1\" channels=\"2\" /></boxes></DriverSettings>", recPath));
+            return ReadUpdates(2);
+        }
+
+        /// <summary>
+        /// A recording's name in the default FilenameFormat.
+        /// </summary>
+        private static string Recording(string box, string from, string direction, string converted, string slot, string extension)
+        {
+            return String.Format("5-{0}- 20261213 100000 - From {1} To 789 - {2} - {3} - $$$ - {4}.{5}", box, from, direction, converted, slot, extension);
+        }
+
+        private void Create(string name)
+        {
+            File.WriteAllText(Path.Combine(recPath, name), "");
+        }
+
+        private void Rename(string name, string newName)
+        {
+            File.Move(Path.Combine(recPath, name), Path.Combine(recPath, newName));
+        }
+
         [Fact]
         public void InstallsTheServiceThatRuns()
         {
@@ -273,6 +303,113 @@ namespace UCRecorder.Tests
             Assert.Equal(combined["Id"], Values(uc.ReadLine())["Id"]);
             engine.WriteLine(EngineEvent("-1"));
             Assert.NotEqual(combined["Id"], Values(uc.ReadLine())["Id"]);
+        }
+
+        [Fact]
+        public void InnoventifReportsBoxesOnlineAtStartAndOfflineAtStop()
+        {
+            List<Dictionary<string, string>> online = StartInnoventif();
+            Assert.Equal(new[] { "1.0", "1.1" }, online.Select(d => d["Group"] + "." + d["Index"]));
+            Assert.All(online, d => Assert.Equal("1", d["Online"]));
+            service.End();
+            service = null;
+            List<Dictionary<string, string>> offline = ReadUpdates(2);
+            Assert.Equal(online.Select(d => d["Id"]), offline.Select(d => d["Id"]));
+            Assert.All(offline, d => Assert.Equal("0", d["Online"]));
+        }
+
+        [Fact]
+        public void InnoventifRecordingFilesBecomeConnectionUpdates()
+        {
+            List<Dictionary<string, string>> devices = StartInnoventif();
+
+            Create(Recording("1", "123456", "In", "0", "0x-2", "tmp"));
+            Dictionary<string, string> inbound = Values(uc.ReadLine());
+            Assert.Equal("Connected", inbound["State"]);
+            Assert.Equal("Inbound", inbound["Direction"]);
+            Assert.Equal("0123456", inbound["CallerTel"]);
+            Assert.Equal("789", inbound["CalledTel"]);
+            Assert.Equal(devices[1]["Id"], inbound["DeviceId"]);
+            Rename(Recording("1", "123456", "In", "0", "0x-2", "tmp"), Recording("1", "123456", "In", "0", "0x-2", "wav"));
+            Dictionary<string, string> finished = Values(uc.ReadLine());
+            Assert.Equal(inbound["Id"], finished["Id"]);
+            Assert.Equal("Idle", finished["State"]);
+            Assert.Equal(Recording("1", "123456", "In", "0", "0x-2", "wav"), finished["Filename"]);
+
+            Create(Recording("1", "Anonymous", "Out", "0", "0x-1", "pmt"));
+            Dictionary<string, string> outbound = Values(uc.ReadLine());
+            Assert.Equal("Outbound", outbound["Direction"]);
+            Assert.Equal("", outbound["CallerTel"]);
+            Assert.Equal(devices[0]["Id"], outbound["DeviceId"]);
+            Create(Recording("1", "Anonymous", "Out", "7", "0x-1", "vaw"));
+            Dictionary<string, string> converted = Values(uc.ReadLine());
+            Assert.Equal(outbound["Id"], converted["Id"]);
+            Assert.Equal("Idle", converted["State"]);
+            Assert.Equal(Recording("1", "Anonymous", "Out", "7", "0x-1", "vaw"), converted["Filename"]);
+        }
+
+        [Fact]
+        public void InnoventifPauseAndResumeReportMuted()
+        {
+            StartInnoventif();
+            Create(Recording("1", "123456", "In", "0", "0x-2", "tmp"));
+            string id = Values(uc.ReadLine())["Id"];
+            uc.WriteLine("<PauseRecording Group=\"1\" Index=\"1\" RecordSilence=\"False\" />");
+            Dictionary<string, string> muted = Values(uc.ReadLine());
+            Assert.Equal(id, muted["Id"]);
+            Assert.Equal("1", muted["Muted"]);
+            uc.WriteLine("<ContinueRecording Group=\"1\" Index=\"1\" />");
+            Dictionary<string, string> unmuted = Values(uc.ReadLine());
+            Assert.Equal(id, unmuted["Id"]);
+            Assert.Equal("0", unmuted["Muted"]);
+        }
+
+        [Fact]
+        public void InnoventifMatchCallRenamesTheRecording()
+        {
+            StartInnoventif();
+            Create(Recording("1", "123456", "In", "0", "0x-2", "wav"));
+            uc.WriteLine(String.Format("<CTI Command=\"MatchCall\"><CALL><Connections><Connection ID=\"c1\" FILENAME=\"{0}\" />"
+                + "<Connection ClassType=\"XC\" CONTACTTEL=\"201\" /></Connections></CALL></CTI>", Recording("1", "123456", "In", "0", "0x-2", "wav")));
+            Dictionary<string, string> history = Values(uc.ReadLine());
+            Assert.Equal("CONNECTIONHISTORY", history["Entity"]);
+            Assert.Equal("c1", history["Id"]);
+            string renamed = "5-1- 20261213 100000 - From 123456 To 789 - In - 0 - 201 - 0x-2.wav";
+            Assert.Equal(renamed, history["Filename"]);
+            Assert.True(File.Exists(Path.Combine(recPath, renamed)));
+        }
+
+        [Fact]
+        public void InnoventifRules()
+        {
+            // From the registry: the folder, the format and an E1 box of 30 channels, 30 lines a card.
+            recPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(recPath);
+            string key = @"software\UCRecorderTests\EyeSDN-USB";
+            using (RegistryKey config = Registry.LocalMachine.CreateSubKey(key))
+            {
+                config.SetValue("Directory", recPath);
+                config.SetValue("Filename3", Format);
+                using (RegistryKey box = config.CreateSubKey("E1 box"))
+                    box.SetValue("QName", "4");
+                config.CreateSubKey("Settings").Close();
+            }
+            try
+            {
+                StartService("INNOVENTIF", 100, String.Format("<DriverSettings ConfigureFromRegistry=\"{0}\" />", key));
+                List<Dictionary<string, string>> devices = ReadUpdates(30);
+                Assert.All(devices, d => Assert.Equal("4", d["Group"]));
+                Assert.Equal("29", devices[29]["Index"]);
+
+                Create(Recording("4", "123456", "In", "0", "1x-1", "tmp"));
+                string id = Values(uc.ReadLine())["Id"];
+                uc.WriteLine("<PauseRecording Group=\"4\" Index=\"30\" RecordSilence=\"False\" />");
+                Assert.Equal(id, Values(uc.ReadLine())["Id"]);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"software\UCRecorderTests");
+            }
         }
     }
 }
