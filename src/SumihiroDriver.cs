@@ -41,8 +41,8 @@ namespace UCRecorder
         string port = "8778";
 
         /// <summary>
-        /// Accessed only from the reader thread, except for SaveCTIData, which reads it with no
-        /// lock.
+        /// Changed only on the reader thread, under a lock on it, as SaveCTIData reads it from the
+        /// UC Server's thread.
         /// </summary>
         Dictionary<Channel, HyperCall> calls = new Dictionary<Channel, HyperCall>();
 
@@ -113,8 +113,8 @@ namespace UCRecorder
         }
 
         /// <summary>
-        /// Runs once per connection. It returns when Stop wakes it, and a failing write on a closed
-        /// stream throws out of this method and ends the thread.
+        /// Runs once per connection. It returns when Stop wakes it, when hyperMain wakes it once the
+        /// connection's stream is closed, or when a write fails.
         /// </summary>
         private void hyperWriter(object streamWriter)
         {
@@ -125,25 +125,34 @@ namespace UCRecorder
                 lock (apiQueue)
                 {
                     Trace.WriteLine("Waiting for commands", "driver");
-                    if (apiQueue.Count == 0)
+                    if (apiQueue.Count == 0 && sw.BaseStream.CanWrite)
                     {
                         // The count is checked first so that commands queued while the lock was
                         // free are written without waiting. Stop pulses the queue so this wait
-                        // returns and the thread sees hyperRunning is false.
+                        // returns and the thread sees hyperRunning is false, and hyperMain pulses
+                        // it once the connection's stream is closed.
                         Monitor.Wait(apiQueue);
                     }
 
-                    if (hyperRunning == false)
+                    if (hyperRunning == false || !sw.BaseStream.CanWrite)
                         return;
 
                     // Drains the whole queue while holding the lock, so hyperEnqueue blocks until
                     // the pending commands have been flushed to the socket.
-                    while (apiQueue.Count > 0)
+                    try
                     {
-                        cmd = apiQueue.Dequeue().ToString();
-                        Trace.WriteLine("Write: " + cmd, "driver");
-                        sw.WriteLine(cmd);
-                        sw.Flush();
+                        while (apiQueue.Count > 0)
+                        {
+                            cmd = apiQueue.Dequeue().ToString();
+                            Trace.WriteLine("Write: " + cmd, "driver");
+                            sw.WriteLine(cmd);
+                            sw.Flush();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine("Command writer exception: " + ex.Message, "driver");
+                        return;
                     }
                     Monitor.PulseAll(apiQueue);
                 }
@@ -152,10 +161,13 @@ namespace UCRecorder
         }
 
         /// <summary>
-        /// Throws NullReferenceException if called before hyperMain has created the first queue.
+        /// Drops the command if called before hyperMain has created the first queue, as commands
+        /// queued against a dropped connection are dropped.
         /// </summary>
         private void hyperEnqueue(string cmd)
         {
+            if (apiQueue == null)
+                return;
             lock (apiQueue)
             {
                 Trace.WriteLine("Command enqueue: " + cmd, "driver");
@@ -184,8 +196,8 @@ namespace UCRecorder
                     {
                         hyperTcp = new TcpClient(server, Convert.ToInt32(port));
                         // A new queue is made for each connection, so commands queued against a
-                        // dropped connection are not sent. The writer thread from the previous
-                        // connection still waits on the old queue object.
+                        // dropped connection are not sent. The writer thread of the previous
+                        // connection has returned once that connection ended.
                         apiQueue = Queue.Synchronized(new Queue());
                         
                         NetworkStream ns = hyperTcp.GetStream();
@@ -222,7 +234,12 @@ namespace UCRecorder
                         Trace.WriteLine(String.Format("Reset. Running: {0}. Connected: {1}", hyperRunning, hyperTcp.Connected), "driver");
                         
                         sr.Close();
-                        apiQueue.Clear();
+                        // Wakes the writer, which returns as its stream is now closed.
+                        lock (apiQueue)
+                        {
+                            apiQueue.Clear();
+                            Monitor.PulseAll(apiQueue);
+                        }
                         // Close(1000) allows up to a second for unsent data to be sent before the
                         // socket is closed.
                         hyperTcp.Client.Close(1000);
@@ -240,7 +257,11 @@ namespace UCRecorder
                         }
                         if (apiQueue != null)
                         {
-                            apiQueue.Clear();
+                            lock (apiQueue)
+                            {
+                                apiQueue.Clear();
+                                Monitor.PulseAll(apiQueue);
+                            }
                         }
                     }
                 }
@@ -299,10 +320,10 @@ namespace UCRecorder
                             }
                         }
                         
-                        if (e.CallId != null)
+                        // A known call whose channel has no connection id registered is ignored
+                        // as an unknown one.
+                        if (e.CallId != null && conids.ContainsKey(incomingInfo.ToString()))
                         {
-                            // Throws KeyNotFoundException if the channel has a known call but no
-                            // connection id has been registered for it.
                             e.Connection = new Connection(conids[incomingInfo.ToString()]);
                             if (text.StartsWith("HyperEngine.RecordSilence=["))
                             {
@@ -341,9 +362,12 @@ namespace UCRecorder
                     // filename. Later events on the same channel keep the first filename.
                     if (!calls.ContainsKey(ch))
                     {
-                        calls.Add(ch, new HyperCall());
-                        calls[ch].Filename = evt.Filename;
-                        calls[ch].HyperChannel = ch;
+                        lock (calls)
+                        {
+                            calls.Add(ch, new HyperCall());
+                            calls[ch].Filename = evt.Filename;
+                            calls[ch].HyperChannel = ch;
+                        }
                         Trace.WriteLine(String.Format("Event {0} causes call addition. There are now {1} calls", evt.EventType, calls.Count), "calls");
                     }
                     else
@@ -355,7 +379,10 @@ namespace UCRecorder
                 {
                     if (calls.ContainsKey(ch))
                     {
-                        calls.Remove(ch);
+                        lock (calls)
+                        {
+                            calls.Remove(ch);
+                        }
                         Trace.WriteLine("Disconnected causes call removal. There are now " + calls.Count, "calls");
                     }
                     else
@@ -459,10 +486,13 @@ namespace UCRecorder
                     Channel ch = null;
                     // If more than one tracked call has the same filename, the last one found
                     // wins. The match ignores case.
-                    foreach (HyperCall incomingInfo in calls.Values)
+                    lock (calls)
                     {
-                        if (incomingInfo.Filename.Equals(filename, StringComparison.CurrentCultureIgnoreCase))
-                            ch = incomingInfo.HyperChannel;
+                        foreach (HyperCall incomingInfo in calls.Values)
+                        {
+                            if (incomingInfo.Filename.Equals(filename, StringComparison.CurrentCultureIgnoreCase))
+                                ch = incomingInfo.HyperChannel;
+                        }
                     }
 
                     if (ch != null)

@@ -124,12 +124,15 @@ namespace UCRecorder
             // Finds the first call id recorded on this channel. If none is found no event is
             // raised, so pausing an idle channel is silently ignored. The silence flag only
             // changes the trace text.
-            foreach (String id in calls.Keys)
+            lock (calls)
             {
-                if (calls[id] == ch)
+                foreach (String id in calls.Keys)
                 {
-                    e.CallId = id;
-                    break;
+                    if (calls[id] == ch)
+                    {
+                        e.CallId = id;
+                        break;
+                    }
                 }
             }
             if (!String.IsNullOrEmpty(e.CallId))
@@ -146,12 +149,15 @@ namespace UCRecorder
             e.Connection.Muted = "0";
             // Same lookup as PauseRecording; resuming a channel with no active call raises
             // nothing.
-            foreach (String id in calls.Keys)
+            lock (calls)
             {
-                if (calls[id] == ch)
+                foreach (String id in calls.Keys)
                 {
-                    e.CallId = id;
-                    break;
+                    if (calls[id] == ch)
+                    {
+                        e.CallId = id;
+                        break;
+                    }
                 }
             }
             if (!String.IsNullOrEmpty(e.CallId))
@@ -193,21 +199,33 @@ namespace UCRecorder
                 newid = newid.Substring(0, newid.Length - 1) + ".pmt";
             }
             // Unknown names are ignored. conids is filled from outside through ConnectionIds, so a
-            // converted file whose temporary name was never registered raises no update.
-            if (!conids.ContainsKey(newid)) return;
-            // The channel entry is re-keyed from the temporary name to the converted file name, so
-            // PauseRecording and ContinueRecording can still find the call id. Add throws if the
-            // converted name is already present.
-            calls.Add(e.Name, calls[newid]);
-            calls.Remove(newid);
-            Connection c = new Connection();
-            c.Id = conids[newid];
-            c.State = ConnectionState.Idle;
-            c.Filename = e.Name;
-            // The update is reported under the temporary name as call id, with the new file name
-            // in the connection.
-            ConnectionUpdateEventArgs ea = new ConnectionUpdateEventArgs(c, newid);
-            _ConnectionUpdate(this, ea);
+            // converted file whose temporary name was never registered raises no update. The
+            // watchers raise events on pool threads, so the id stays locked until its update is
+            // raised, and the service frees it in that update.
+            lock (conids)
+            {
+                if (!conids.ContainsKey(newid)) return;
+                // The channel entry, where the rename handler has not removed it, is re-keyed from
+                // the temporary name to the converted file name, so PauseRecording and
+                // ContinueRecording can still find the call id. Add throws if the converted name
+                // is already present.
+                lock (calls)
+                {
+                    if (calls.ContainsKey(newid))
+                    {
+                        calls.Add(e.Name, calls[newid]);
+                        calls.Remove(newid);
+                    }
+                }
+                Connection c = new Connection();
+                c.Id = conids[newid];
+                c.State = ConnectionState.Idle;
+                c.Filename = e.Name;
+                // The update is reported under the temporary name as call id, with the new file
+                // name in the connection.
+                ConnectionUpdateEventArgs ea = new ConnectionUpdateEventArgs(c, newid);
+                _ConnectionUpdate(this, ea);
+            }
 
         }
 
@@ -261,7 +279,10 @@ namespace UCRecorder
 
             // Add throws on a duplicate file name, so a second Created event for the same file
             // stops this handler before the update is raised.
-            calls.Add(c.Filename, new Channel(row, index));
+            lock (calls)
+            {
+                calls.Add(c.Filename, new Channel(row, index));
+            }
 
             Trace.WriteLine("New file causes call addition. There are now " + calls.Count, "calls");
 
@@ -275,23 +296,30 @@ namespace UCRecorder
             Trace.WriteLine("File completed: " + e.Name, "driver");
 
             // Only renames of files whose old name has a registered connection id are reported;
-            // the connection is reported idle under the old name.
-            if (!conids.ContainsKey(e.OldName)) return;
+            // the connection is reported idle under the old name. As in fsw_New, the id stays
+            // locked until its update is raised.
+            lock (conids)
+            {
+                if (!conids.ContainsKey(e.OldName)) return;
 
-             Connection c = new Connection();
-             c.Id = conids[e.OldName];
-             c.State = ConnectionState.Idle;
-             c.Filename = e.Name;
+                Connection c = new Connection();
+                c.Id = conids[e.OldName];
+                c.State = ConnectionState.Idle;
+                c.Filename = e.Name;
 
-             if (calls.ContainsKey(e.OldName))
-             {
-                 Trace.WriteLine("disconnected causes call removal. There are now " + calls.Count, "calls");
-                 calls.Remove(e.OldName);
+                lock (calls)
+                {
+                    if (calls.ContainsKey(e.OldName))
+                    {
+                        Trace.WriteLine("disconnected causes call removal. There are now " + calls.Count, "calls");
+                        calls.Remove(e.OldName);
 
-             }
+                    }
+                }
 
-             ConnectionUpdateEventArgs ea = new ConnectionUpdateEventArgs(c,e.OldName);
-             _ConnectionUpdate(this, ea);
+                ConnectionUpdateEventArgs ea = new ConnectionUpdateEventArgs(c,e.OldName);
+                _ConnectionUpdate(this, ea);
+            }
 
 
 
@@ -300,14 +328,16 @@ namespace UCRecorder
         public void Stop()
         {
             Trace.WriteLine("innoventifDriver.Stop", "driver");
-            // Only the .tmp and .pmt watchers are shut down here; the .wav and .vaw watchers keep
-            // raising events after Stop.
             fswTmp.EnableRaisingEvents = false;
             fswPmt.EnableRaisingEvents = false;
+            fswWav.EnableRaisingEvents = false;
+            fswVaw.EnableRaisingEvents = false;
             fswTmp.Created -= this.fsw_Created;
             fswPmt.Created -= this.fsw_Created;
             fswTmp.Dispose();
             fswPmt.Dispose();
+            fswWav.Dispose();
+            fswVaw.Dispose();
             //devices went offline
             foreach (KeyValuePair<string, int> kvp in innoBoxes)
             {

@@ -250,6 +250,9 @@ namespace UCRecorder.Tests
         [Fact]
         public void SumihiroPausesSilencesAndResumes()
         {
+            // A pause before the driver has connected is dropped.
+            Assert.Null(Record.Exception(() => new SumihiroDriver().PauseRecording(new Channel("0", 1), false)));
+
             StartSumihiro(100);
             engine.WriteLine(EngineEvent("-1"));
             string id = Values(uc.ReadLine())["Id"];
