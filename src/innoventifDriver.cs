@@ -239,8 +239,7 @@ namespace UCRecorder
             String id = Path.GetFileNameWithoutExtension(e.Name);
             String[] idparts = id.Split(' ');
 
-            int i = 0;
-            i = filenameFields.IndexOf("%A-%2n-");
+            int i = filenameFields.IndexOf("%A-%2n-");
             // The row is the single character after the first '-' in the field matched by
             // "%A-%2n-", so a field "5-3-" yields row "3". That row must be a key in innoBoxes,
             // otherwise the lookup below throws.
@@ -368,15 +367,15 @@ namespace UCRecorder
             {
                 // The connection carrying a file name supplies the id and file; if several do, the
                 // last one wins.
-                if (((string)con["FILENAME", ""]).ToString() != "")
+                if ((string)con["FILENAME", ""] != "")
                 {
-                    id = ((string)con["ID", ""]).ToString();
-                    filename = ((string)con["FILENAME", ""]).ToString();
+                    id = (string)con["ID", ""];
+                    filename = (string)con["FILENAME", ""];
                 }
-                else if (((string)con["ClassType", ""]).ToString() == "XC" && ((string)con["CONTACTTEL", ""]).ToString() != "")//ignore inner calls
+                else if ((string)con["ClassType", ""] == "XC" && (string)con["CONTACTTEL", ""] != "")//ignore inner calls
                 {
                     //might be extension or external connected number
-                    exts += ((string)con["CONTACTTEL", ""]).ToString() + ",";
+                    exts += (string)con["CONTACTTEL", ""] + ",";
                 }
             }
             // Nothing is renamed without both a file and at least one extension. The trailing
@@ -468,11 +467,11 @@ namespace UCRecorder
             {
                 // A non-empty registry path takes precedence; RecPath, FilenameFormat and the
                 // boxes sub-packet are only read when ConfigureFromRegistry is empty.
-                this.configFromReg = ((string)value["ConfigureFromRegistry", "software\\innoventif\\EyeSDN-USB"]).ToString();
+                this.configFromReg = (string)value["ConfigureFromRegistry", "software\\innoventif\\EyeSDN-USB"];
                 if (this.configFromReg == "")
                 {
-                    path = ((string)value["RecPath", this.path]).ToString();
-                    format = ((string)value["FilenameFormat", this.format]).ToString();
+                    path = (string)value["RecPath", this.path];
+                    format = (string)value["FilenameFormat", this.format];
                     // Boxes are added to any existing list, so setting these settings twice with
                     // the same box throws on the duplicate key.
                     if (innoBoxes == null) innoBoxes = new Dictionary<string, int>();
