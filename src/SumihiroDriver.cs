@@ -354,8 +354,7 @@ namespace UCRecorder
                 
                 Trace.WriteLine(String.Format("Event on {0}.{1}: {2} from {3} to {4}", evt.Unit, evt.Port, evt.EventType, evt.CLI, evt.DDI), "driver");
 
-                int chunit = evt.Unit;
-                Channel ch = new Channel(chunit.ToString(), evt.Port);
+                Channel ch = new Channel(evt.Unit.ToString(), evt.Port);
                 if (evt.EventType != HyperEventType.Disconnected)
                 {
                     // The first non-disconnect event on a channel records the call and its
@@ -433,8 +432,8 @@ namespace UCRecorder
                         break;
                 }
                 // An update is raised even for disconnects of calls that were never tracked.
-                ConnectionUpdateEventArgs eee = new ConnectionUpdateEventArgs(c, ch.ToString());
-                ConnectionUpdate(this, eee);
+                ConnectionUpdateEventArgs ea = new ConnectionUpdateEventArgs(c, ch.ToString());
+                ConnectionUpdate(this, ea);
             }
         }
         
@@ -467,7 +466,6 @@ namespace UCRecorder
                     if (pp.get_Value("FILENAME", "").ToString() != "")
                     {
                         // Found call id. 
-                        string conid = pp.get_Value("ID", "").ToString();
                         filename = pp.get_Value("FILENAME", "").ToString();
                     }
                     else if (pp.get_Value("ClassType", "").ToString() == "XC" && pp.get_Value("CONTACTTEL", "").ToString() != "")
@@ -488,10 +486,10 @@ namespace UCRecorder
                     // wins. The match ignores case.
                     lock (calls)
                     {
-                        foreach (HyperCall incomingInfo in calls.Values)
+                        foreach (HyperCall call in calls.Values)
                         {
-                            if (incomingInfo.Filename.Equals(filename, StringComparison.CurrentCultureIgnoreCase))
-                                ch = incomingInfo.HyperChannel;
+                            if (call.Filename.Equals(filename, StringComparison.CurrentCultureIgnoreCase))
+                                ch = call.HyperChannel;
                         }
                     }
 
